@@ -413,10 +413,16 @@ namespace AnalyticsEngineNET
       ScreenResolution = SystemInformation.PrimaryMonitorSize.ToString();
       NETVersions = System.Environment.Version.ToString();
 
-      if (SystemInformation.PowerStatus.BatteryChargeStatus == BatteryChargeStatus.NoSystemBattery)
-        ComputerType = "Desktop";
-      else
-        ComputerType = "Laptop";
+      try
+      {
+        if (SystemInformation.PowerStatus.BatteryChargeStatus == BatteryChargeStatus.NoSystemBattery)
+          ComputerType = "Desktop";
+        else
+          ComputerType = "Laptop";
+      }
+      catch (NotImplementedException)
+      {
+      }
 
       string HostName            = Dns.GetHostName();
       IPHostEntry heserver       = Dns.GetHostEntry(HostName);
