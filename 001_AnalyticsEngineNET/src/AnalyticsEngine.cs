@@ -284,9 +284,9 @@ namespace AnalyticsEngineNET
 
         try
         {
-          foreach (var file in Directory.GetFiles(PathToLocalSettings))
+          foreach (var file in Directory.GetFiles(PathToLocalSettings, "*.arc"))
           {
-            IFormatter formatter = new BinaryFormatter();
+            IFormatter formatter = new BinaryFormatter { Binder = new EventArchiveBinder() };
             using (FileStream stream = new FileStream(file, FileMode.Open, FileAccess.Read))
             {
               try
