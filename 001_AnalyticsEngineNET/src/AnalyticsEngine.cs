@@ -271,10 +271,11 @@ namespace AnalyticsEngineNET
     void WritePreviousAnalyticsData()
     {
       lock (ErrorProtocalLock)
+      lock (AnalyticsEngineSessionLock)
       {
         GetErrorProtocal();
 
-        if (AttemptConnect)
+        if (AttemptConnect && IsTracking)
         {
           if (_telemetry == null)
             _telemetry = GetAppInsightsClient();
@@ -295,7 +296,7 @@ namespace AnalyticsEngineNET
               }
               catch (Exception)
               {
-                
+                OfflineEventList = new List<EventArchive>();
               }
             }
 
@@ -639,7 +640,7 @@ namespace AnalyticsEngineNET
 
 void WriteEvent(string eventType, string eventName, Dictionary<string, string> properties = null, Dictionary<string, double> analytics = null)
 {
-    lock (OfflineEventList)
+    lock (AnalyticsEngineSessionLock)
     {
         if (properties == null)
             properties = new Dictionary<string, string>();
