@@ -110,6 +110,7 @@ namespace Tests
             Assert.Equal(2.5, sent.Metrics["m"]);
             Assert.Equal("session-1", sent.Context.Session.Id);
             Assert.Equal("1.2.3", sent.Context.Component.Version);
+            Assert.Equal("TestApp", sent.Context.Cloud.RoleName);
         }
 
         [Fact]

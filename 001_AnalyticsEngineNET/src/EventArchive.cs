@@ -39,7 +39,7 @@ namespace AnalyticsEngineNET
             
             if (SessionId != "")
                 telemetry.Context.Session.Id = SessionId;
-            telemetry.Context.Cloud.RoleName = "";
+            telemetry.Context.Cloud.RoleName = ApplicationName;
             if (ApplicationVersion != "")
                 telemetry.Context.Component.Version = ApplicationVersion;
 
