@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Runtime.Serialization.Formatters.Binary;
+using System.Threading;
 using AnalyticsEngineNET;
 using Microsoft.ApplicationInsights;
 using Microsoft.ApplicationInsights.Channel;
@@ -17,6 +18,7 @@ namespace Tests
     public class AnalyticsEngineTests
     {
         private static readonly string DataHome = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+        private static readonly DateTime StartedAt = DateTime.UtcNow;
 
         static AnalyticsEngineTests()
         {
@@ -24,14 +26,18 @@ namespace Tests
             AnalyticsEngine.Instance.ApplicationStartupEvent("TestApp", "1.2.3");
         }
 
-        private static List<EventArchive> ReadArchive()
+        private static List<EventArchive> ReadFile(string file)
         {
-            string newest = Directory.GetFiles(DataHome, "*.arc", SearchOption.AllDirectories)
-                .OrderBy(File.GetLastWriteTimeUtc).Last();
-            using (FileStream stream = File.OpenRead(newest))
+            using (FileStream stream = File.OpenRead(file))
             {
                 return (List<EventArchive>)new BinaryFormatter().Deserialize(stream);
             }
+        }
+
+        // Every archive file, since the timer opens a new one 15 seconds after start-up.
+        private static List<EventArchive> ReadArchive()
+        {
+            return Directory.GetFiles(DataHome, "*.arc", SearchOption.AllDirectories).SelectMany(ReadFile).ToList();
         }
 
         private static EventArchive Find(string type, string name)
@@ -78,6 +84,18 @@ namespace Tests
             Assert.Equal("1", text["a"]);
             Assert.Equal("2", text["b"]);
             Assert.Equal("3", text["Field2"]);
+        }
+
+        [Fact]
+        public void ArchiveOpenedByTheTimerHoldsOnlyLaterEvents()
+        {
+            SpinWait.SpinUntil(() => DateTime.UtcNow > StartedAt.AddSeconds(20));
+            AnalyticsEngine.Instance.StoreCustomEvent("AfterTimer", "k", "v");
+
+            string newest = Directory.GetFiles(DataHome, "*.arc", SearchOption.AllDirectories)
+                .OrderBy(File.GetLastWriteTimeUtc).Last();
+            Assert.Equal("AfterTimer", Assert.Single(ReadFile(newest)).EventName);
+            Assert.Single(ReadArchive(), e => e.EventName == "Start");
         }
 
         private class CaptureChannel : ITelemetryChannel

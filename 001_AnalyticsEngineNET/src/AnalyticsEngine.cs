@@ -111,13 +111,18 @@ namespace AnalyticsEngineNET
     {
       lock(ServerLock)
       {
-        analyticsEngineSessionIdentifier = Path.GetRandomFileName() + DateTime.Now.Ticks.ToString("x");
+        // A new archive file holds only the events written after it was opened
+        lock (AnalyticsEngineSessionLock)
+        {
+          analyticsEngineSessionIdentifier = Path.GetRandomFileName() + DateTime.Now.Ticks.ToString("x");
+          OfflineEventList.Clear();
+        }
         TestConnection();
       }
     }
     void Initialize()
     {
-      lock(analyticsEngineSessionIdentifier)
+      lock(ServerLock)
       {
         if(IsInitialized)
           return;
