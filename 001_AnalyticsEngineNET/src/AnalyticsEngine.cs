@@ -517,11 +517,12 @@ namespace AnalyticsEngineNET
         process_info.RedirectStandardOutput   = true;
         process_info.WorkingDirectory         = "C:\\";
     
-        Process processResults                = Process.Start(process_info);
-    
-        processResults.OutputDataReceived    += (sender, args) => sb.AppendLine(args.Data);
-        processResults.BeginOutputReadLine();
-        processResults.WaitForExit();
+        using (Process processResults         = Process.Start(process_info))
+        {
+          processResults.OutputDataReceived  += (sender, args) => sb.AppendLine(args.Data);
+          processResults.BeginOutputReadLine();
+          processResults.WaitForExit();
+        }
 
         Console.WriteLine(sb.ToString());
       }
