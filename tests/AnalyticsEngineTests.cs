@@ -34,10 +34,15 @@ namespace Tests
             }
         }
 
+        private static string[] ArchiveFiles()
+        {
+            return Directory.GetFiles(DataHome, "*.arc", SearchOption.AllDirectories);
+        }
+
         // Every archive file, since the timer opens a new one 15 seconds after start-up.
         private static List<EventArchive> ReadArchive()
         {
-            return Directory.GetFiles(DataHome, "*.arc", SearchOption.AllDirectories).SelectMany(ReadFile).ToList();
+            return ArchiveFiles().SelectMany(ReadFile).ToList();
         }
 
         private static EventArchive Find(string type, string name)
@@ -92,8 +97,7 @@ namespace Tests
             SpinWait.SpinUntil(() => DateTime.UtcNow > StartedAt.AddSeconds(20));
             AnalyticsEngine.Instance.StoreCustomEvent("AfterTimer", "k", "v");
 
-            string newest = Directory.GetFiles(DataHome, "*.arc", SearchOption.AllDirectories)
-                .OrderBy(File.GetLastWriteTimeUtc).Last();
+            string newest = ArchiveFiles().OrderBy(File.GetLastWriteTimeUtc).Last();
             Assert.Equal("AfterTimer", Assert.Single(ReadFile(newest)).EventName);
             Assert.Single(ReadArchive(), e => e.EventName == "Start");
         }
