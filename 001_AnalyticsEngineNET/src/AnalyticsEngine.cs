@@ -437,16 +437,16 @@ namespace AnalyticsEngineNET
       Dictionary<string, double> analytics  = new Dictionary<string, double>();
 
       ToolboxVersion          = GetVersionRegistryKey(TOOLBOX_REG_LOCATION, TOOLBOX_REG_VERSION);
-      VTPro                   = GetVersionRegistryKey(VTPRO_REG_LOCATION, "Version");
-      SIMPL                   = GetVersionRegistryKey(SIMPL_REG_LOCATION, "Version");
-      SIMPLCross              = GetVersionRegistryKey(SIMPLCROSS_REG_LOCATION, "Version");
-      CrestronDatabase        = GetVersionRegistryKey(CD_REG_LOCATION, "Version");
-      DeviceDatabase          = GetVersionRegistryKey(DD_REG_LOCATION, "Version");
-      Core3UI                 = GetVersionRegistryKey(CORE3UI_REG_LOCATION, "Version");
-      XPanelConvert           = GetVersionRegistryKey(XPCONVERT_REG_LOCATION, "Version");
-      D3Pro                   = GetVersionRegistryKey(D3PRO_REG_LOCATION, "Version");
-      Engraver                = GetVersionRegistryKey(ENGRAVER_REG_LOCATION, "Version");
-      Studio                  = GetVersionRegistryKey(STUDIO_REG_LOCATION, "Version");
+      VTPro                   = GetVersionRegistryKey(VTPRO_REG_LOCATION, VTPRO_REG_VERSION);
+      SIMPL                   = GetVersionRegistryKey(SIMPL_REG_LOCATION, SIMPL_REG_VERSION);
+      SIMPLCross              = GetVersionRegistryKey(SIMPLCROSS_REG_LOCATION, SIMPLCROSS_REG_VERSION);
+      CrestronDatabase        = GetVersionRegistryKey(CD_REG_LOCATION, CD_REG_VERSION);
+      DeviceDatabase          = GetVersionRegistryKey(DD_REG_LOCATION, DD_REG_VERSION);
+      Core3UI                 = GetVersionRegistryKey(CORE3UI_REG_LOCATION, CORE3UI_REG_VERSION);
+      XPanelConvert           = GetVersionRegistryKey(XPCONVERT_REG_LOCATION, XPCONVERT_REG_VERSION);
+      D3Pro                   = GetVersionRegistryKey(D3PRO_REG_LOCATION, D3PRO_REG_VERSION);
+      Engraver                = GetVersionRegistryKey(ENGRAVER_REG_LOCATION, ENGRAVER_REG_VERSION);
+      Studio                  = GetVersionRegistryKey(STUDIO_REG_LOCATION, STUDIO_REG_VERSION);
 
       properties.Add("OS.Language", OSLanguage);
       properties.Add("OS.Type", OSType);
