@@ -340,8 +340,7 @@ namespace AnalyticsEngineNET
             var value = key.GetValue(regKey);
             if (value != null)
             {
-              var data = value as string;
-              return (data);
+              return (value as string);
             }
           }
         }
@@ -415,7 +414,7 @@ namespace AnalyticsEngineNET
       RAMSize = myComp.TotalPhysicalMemory;
       VRAMSize = myComp.TotalVirtualMemory;
 
-      NumberOfMonitors = SystemInformation.MonitorCount; ;
+      NumberOfMonitors = SystemInformation.MonitorCount;
       ScreenResolution = SystemInformation.PrimaryMonitorSize.ToString();
       NETVersions = System.Environment.Version.ToString();
 
@@ -430,8 +429,7 @@ namespace AnalyticsEngineNET
       {
       }
 
-      string HostName            = Dns.GetHostName();
-      IPHostEntry heserver       = Dns.GetHostEntry(HostName);
+      Dns.GetHostEntry(Dns.GetHostName());
 
       Dictionary<string, string> properties = new Dictionary<string, string>();
       Dictionary<string, double> analytics  = new Dictionary<string, double>();
@@ -530,9 +528,7 @@ namespace AnalyticsEngineNET
       {
       }
 
-        Dictionary<string, string> results = ProcessResponse(sb.ToString());
-
-      return results;
+      return ProcessResponse(sb.ToString());
     }
 
     Dictionary<string, string> ProcessResponse(string Output)
