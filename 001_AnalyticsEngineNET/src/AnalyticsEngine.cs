@@ -535,11 +535,11 @@ namespace AnalyticsEngineNET
     {
         Dictionary<string, string> results = new Dictionary<string, string>();
 
-        results["OSVersion"]      = ParseSystemInfoResponse(_OSVersion, Output);
-        results["Manufacturer"]   = ParseSystemInfoResponse(_Manufacturer, Output);
-        results["SystemModel"]    = ParseSystemInfoResponse(_SystemModel, Output);
-        results["BIOSVersion"]    = ParseSystemInfoResponse(_BIOSVersion, Output);
-        results["Hotfixes"]       = ParseSystemInfoResponse(_Hotfixes, Output);
+        results["OSVersion"]      = ParseSystemInfoResponse(_osVersionRegex, Output);
+        results["Manufacturer"]   = ParseSystemInfoResponse(_manufacturerRegex, Output);
+        results["SystemModel"]    = ParseSystemInfoResponse(_systemModelRegex, Output);
+        results["BIOSVersion"]    = ParseSystemInfoResponse(_biosVersionRegex, Output);
+        results["Hotfixes"]       = ParseSystemInfoResponse(_hotfixesRegex, Output);
 
         return results;
     }
@@ -614,16 +614,16 @@ namespace AnalyticsEngineNET
       try 
       { 
         Regex RE                      = new Regex(_secondChanceRegex);
-        int FieldNameValue            = 0;
+        int FieldIndex                = 0;
         foreach (Match ThisMatch in RE.Matches(customData))
         {
           var FieldName               = ThisMatch.Groups[1].Value;
           var FieldValue              = ThisMatch.Groups[2].Value;
           if (FieldName == "" || FieldName == null)
           {
-              FieldName = "Field" + FieldNameValue.ToString();
+              FieldName = "Field" + FieldIndex.ToString();
           }
-          FieldNameValue++;
+          FieldIndex++;
           returnDictionary.Add(FieldName, FieldValue);
         }
       }
@@ -778,10 +778,10 @@ void WriteEvent(string eventType, string eventName, Dictionary<string, string> p
     string _userId                                  = "";
 
     // System Info Regex Lookup Statements
-    string _OSVersion                               = @"\sOS Version:\s*([^\r\n]+)";
-    string _Manufacturer                            = @"\sSystem Manufacturer:\s*([^\r\n]+)";
-    string _SystemModel                             = @"\sSystem Model:\s*([^\r\n]+)";
-    string _BIOSVersion                             = @"\sBIOS Version:\s*([^\r\n]+)";
-    string _Hotfixes                                = @"\s\[[0-9]+\]:\s+(KB[0-9]+)\s";
+    string _osVersionRegex                          = @"\sOS Version:\s*([^\r\n]+)";
+    string _manufacturerRegex                       = @"\sSystem Manufacturer:\s*([^\r\n]+)";
+    string _systemModelRegex                        = @"\sSystem Model:\s*([^\r\n]+)";
+    string _biosVersionRegex                        = @"\sBIOS Version:\s*([^\r\n]+)";
+    string _hotfixesRegex                           = @"\s\[[0-9]+\]:\s+(KB[0-9]+)\s";
 }
 }
