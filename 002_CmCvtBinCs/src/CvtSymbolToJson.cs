@@ -28,8 +28,7 @@ namespace CmCvtBinCs
                 // a comma is therefore dropped.
                 if (parts.Length == 4)
                 {
-                    Signal tmpSignal = new(parts);
-                    xioCloudRoomSymbol.XioCloudRoom.Symbols.ProgramID.JoinInformation.AddSignal(tmpSignal);
+                    xioCloudRoomSymbol.XioCloudRoom.Symbols.ProgramID.JoinInformation.AddSignal(new Signal(parts));
                 }
 
             }
